@@ -34,9 +34,9 @@ public class World
         env.m_dayLengthSec = DayLength;
         env.m_dirLight = env.gameObject.AddComponent<Light>();
         m_zones = Add<ZoneSystem>("ZoneSystem");
-        // Flat Meadows ground at 32 m with a lake to the west; Black Forest east of x = 50, Swamp south-east.
-        m_zones.m_groundHeight = p => p.x < -40f && Math.Abs(p.z) < 30f ? 28f : 32f;
-        Heightmap.m_biomeAt = p => p.x < 50f ? Heightmap.Biome.Meadows : p.z >= 0f ? Heightmap.Biome.BlackForest : Heightmap.Biome.Swamp;
+        // Flat ground at 32 m with a lake to the west; Meadows, with Black Forest east of x = 25 and Swamp south-east.
+        m_zones.m_groundHeight = p => p.x < -20f && Math.Abs(p.z) < 30f ? 28f : 32f;
+        Heightmap.m_biomeAt = p => p.x < 25f ? Heightmap.Biome.Meadows : p.z >= 0f ? Heightmap.Biome.BlackForest : Heightmap.Biome.Swamp;
         m_scene = Add<ZNetScene>("ZNetScene");
         SpawnSystem spawns = Add<SpawnSystem>("SpawnSystem");
         spawns.m_spawnLists.AddRange(new[] { m_meadows, m_forest, m_swamp });
@@ -92,7 +92,8 @@ public class World
         c.m_faction = faction;
         c.m_health = health;
         go.AddComponent<ZNetView>();
-        go.AddComponent<MonsterAI>();
+        if (faction == Character.Faction.AnimalsVeg) go.AddComponent<BaseAI>();
+        else go.AddComponent<MonsterAI>();
         m_scene.m_prefabs.Add(go);
         SpawnSystemList list = biome == Heightmap.Biome.Meadows ? m_meadows : biome == Heightmap.Biome.BlackForest ? m_forest : m_swamp;
         list.m_spawners.Add(new SpawnSystem.SpawnData { m_prefab = go, m_biome = biome });

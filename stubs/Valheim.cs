@@ -133,7 +133,7 @@ public class BaseAI : MonoBehaviour
 public class MonsterAI : BaseAI
 {
     public bool m_sleeping;
-    bool m_huntPlayer, m_despawnInDay;
+    bool m_huntPlayer, m_despawnInDay, m_sawNight;
     Character m_targetCreature;
 
     void Wakeup() { m_sleeping = false; }
@@ -145,7 +145,10 @@ public class MonsterAI : BaseAI
 
     void Update()
     {
-        if (m_despawnInDay && EnvMan.instance != null && !EnvMan.instance.IsNight()) { Destroy(gameObject); return; }
+        // Despawning in day: gone at the first daybreak it lives through.
+        bool night = EnvMan.instance != null && EnvMan.instance.IsNight();
+        if (m_despawnInDay && m_sawNight && !night) { Destroy(gameObject); return; }
+        m_sawNight |= night;
         if (!m_sleeping) m_targetCreature = FindEnemy();
     }
 }

@@ -26,6 +26,7 @@ namespace BloodMoon.Tests
             File.WriteAllText(ConfigPath, config.Replace("; ", "\n"));
             Environment.CurrentDirectory = Dir;
             Console.SetOut(m_out);
+            UnityEngine.Random.InitState(1);
             World = new World(worldUid);
         }
 
