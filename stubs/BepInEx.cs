@@ -68,7 +68,6 @@ namespace BepInEx.Configuration
     {
         internal ConfigFile m_file;
         T m_value;
-        public T DefaultValue { get { return (T)BoxedDefault; } }
         // Setting the value saves the file.
         public T Value
         {

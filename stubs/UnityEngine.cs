@@ -89,7 +89,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get { return (Transform)m_components[0]; } }
-        public GameObject gameObject { get { return this; } }
         public bool activeInHierarchy { get { return activeSelf && !m_destroyed; } }
         public void SetActive(bool on) { activeSelf = on; }
 
@@ -150,7 +149,7 @@ namespace UnityEngine
 
     public class Coroutine { }
     public class YieldInstruction { }
-    public class AsyncOperation : YieldInstruction { public bool isDone = true; }
+    public class AsyncOperation : YieldInstruction { }
 
     public class Transform : Component
     {
@@ -189,7 +188,6 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width = 1920;
         public static int height = 1080;
     }
 
@@ -299,7 +297,6 @@ namespace UnityEngine
         public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
         public static Vector3 operator -(Vector3 a, Vector3 b) { return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z); }
         public static Vector3 operator *(Vector3 a, float k) { return new Vector3(a.x * k, a.y * k, a.z * k); }
-        public override string ToString() { return "(" + x.ToString("0.0") + ", " + y.ToString("0.0") + ", " + z.ToString("0.0") + ")"; }
     }
 
     public struct Quaternion
@@ -352,17 +349,14 @@ namespace UnityEngine
     public enum TextureFormat { RGBA32 }
     public class Texture2D : Texture
     {
-        readonly int m_width, m_height;
+        readonly int m_width;
         readonly Color[] m_pixels;
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
-            m_width = width; m_height = height;
+            m_width = width;
             m_pixels = new Color[width * height];
         }
-        public int width { get { return m_width; } }
-        public int height { get { return m_height; } }
         public void SetPixel(int x, int y, Color c) { m_pixels[y * m_width + x] = c; }
-        public Color GetPixel(int x, int y) { return m_pixels[y * m_width + x]; }
         public void Apply() { }
     }
 

@@ -69,7 +69,6 @@ public class Character : MonoBehaviour
     public bool IsBoss() { return m_boss; }
     public bool IsTamed() { return m_tamed; }
     public bool IsDead() { return m_currentHealth <= 0f; }
-    public float GetHealth() { return m_currentHealth; }
     public void SetHealth(float health) { m_currentHealth = health; }
     public int GetLevel() { return m_level; }
     public void SetLevel(int level) { m_level = level; }

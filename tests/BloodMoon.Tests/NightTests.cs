@@ -140,18 +140,12 @@ namespace BloodMoon.Tests
         {
             using (var game = new Game(Always))
             {
-                game.At(7, 0.845);
-                Assert.False(Moon.Active);
-                game.At(7, 0.85);
-                Assert.True(Moon.Active);
-                game.At(7, 0.845);
-                Assert.True(Moon.Active);
-                game.At(8, 0.155);
-                Assert.True(Moon.Active);
-                game.At(8, 0.165);
-                Assert.False(Moon.Active);
-                game.At(14, 0.845);
-                Assert.False(Moon.Active);
+                // the rise is seen from 0.85 and kept down to 0.84, up to 0.16 next morning, and only for the night that rose
+                foreach (var (day, fraction, up) in new[] { (7, 0.845, false), (7, 0.85, true), (7, 0.845, true), (8, 0.155, true), (8, 0.165, false), (14, 0.845, false) })
+                {
+                    game.At(day, fraction);
+                    Assert.Equal(up, Moon.Active);
+                }
             }
             using (var game = new Game("[Schedule]; Chance = 0"))
             {
