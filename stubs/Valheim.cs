@@ -51,7 +51,7 @@ public class ZNet : MonoBehaviour
 
 public class Character : MonoBehaviour
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy }
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, SeaMonsters, Boss, Dverger, PlayerSpawned, TrainingDummy }
 
     static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
