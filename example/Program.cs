@@ -43,7 +43,6 @@ public class World
         Add<MessageHud>("MessageHud");
         Add<MusicMan>("MusicMan");
         Add<EnemyHud>("EnemyHud");
-        Add<Hud>("Hud");
         Terminal = Add<Terminal>("Console");
         ZRoutedRpc.instance = new ZRoutedRpc();
         Minimap map = Add<Minimap>("Minimap");
