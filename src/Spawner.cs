@@ -705,7 +705,7 @@ namespace BloodMoon
                 // The big one, when it is due.
                 Entry pick = null;
                 bool bigPick = false, viaBig = false;
-                if (big != null) { pick = big; viaBig = true; }
+                if (big != null) { pick = big; viaBig = true; bigPick = big.Tier == _pools.Newest && _pools.Big.Contains(big); }
                 else if (bigNow && _pools.Big.Count > 0)
                 {
                     pick = Pick(_pools.Big, _pools.Newest, false, out bigPick, 0.5f, false);
