@@ -52,7 +52,7 @@ namespace BloodMoon
             public float GroundOffset;
             public float Weight = 1f;
             public int Tier;
-            public bool Relaxed;
+            public bool NeedsWeather;
             public bool Big;
         }
 
@@ -68,7 +68,7 @@ namespace BloodMoon
         static readonly Pools _pools = new Pools();
 
         // Marks a creature as part of a blood moon wave.
-        public static readonly int WaveKey = StringExtensionMethods.GetStableHashCode("obdenia_bloodmoon_wave");
+        public static readonly int WaveKey = "obdenia_bloodmoon_wave".GetStableHashCode();
 
         static readonly List<Character> _wave = new List<Character>();
         static int _waveSize;
@@ -300,9 +300,6 @@ namespace BloodMoon
             RefreshConfig();
             int spotTier = TierOf(spotBiome);
 
-            SpawnSystem ss;
-            float toughSteps;
-
             if (follow)
             {
                 // Every biome unlocked in this world counts, earliest to newest.
@@ -316,17 +313,17 @@ namespace BloodMoon
                 p.Unlocked.Add(spotTier);
             }
 
-            ss = UnityEngine.Object.FindFirstObjectByType<SpawnSystem>();
+            SpawnSystem ss = UnityEngine.Object.FindFirstObjectByType<SpawnSystem>();
             // Without a spawn system or zone system there is nothing to read, so the pools stay
             // empty and callers see no creatures.
             if (ss == null || ss.m_spawnLists == null || ZoneSystem.instance == null) return;
-            toughSteps = Mathf.Clamp01(BloodMoonPlugin.ToughBias.Value);
+            float toughBias = Mathf.Clamp01(BloodMoonPlugin.ToughBias.Value);
 
             // One entry per creature, at its earliest tier.
             var best = new Dictionary<string, Entry>(StringComparer.OrdinalIgnoreCase);
             // Ground offset and earliest tier of the creatures listed as big monsters.
-            var peak = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
-            var named = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            var bigOffset = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
+            var bigTier = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
             foreach (SpawnSystemList list in ss.m_spawnLists)
             {
@@ -371,10 +368,10 @@ namespace BloodMoon
                     // The big ones are kept out of the regular pool; only their ground offset and earliest tier are noted.
                     if (_big.ContainsKey(name))
                     {
-                        if (!peak.ContainsKey(name)) peak[name] = d.m_groundOffset;
+                        if (!bigOffset.ContainsKey(name)) bigOffset[name] = d.m_groundOffset;
                         // The lowest tier any spawner gives for a big monster is remembered, to
                         // place it when the list names no biome.
-                        if (!named.TryGetValue(name, out int old) || tier < old) named[name] = tier;
+                        if (!bigTier.TryGetValue(name, out int old) || tier < old) bigTier[name] = tier;
                         continue;
                     }
 
@@ -383,21 +380,21 @@ namespace BloodMoon
                         // The weight is health raised to ToughBias, which is 0..1. At 0 every
                         // creature weighs 1; at 1 the weight equals health, so a 200 hp creature
                         // comes up 10 times as often as a 20 hp one.
-                        float hp = Mathf.Pow(Mathf.Max(1f, c.m_health), toughSteps);
+                        float weight = Mathf.Pow(Mathf.Max(1f, c.m_health), toughBias);
                         // The brute's own weight is scaled down by BruteChance. At 0 it drops out
                         // of the regular pick, but it can still come with a Greydwarf pack.
-                        if (name == "Greydwarf_Elite") hp *= Mathf.Clamp01(BloodMoonPlugin.BruteChance.Value);
+                        if (name == "Greydwarf_Elite") weight *= Mathf.Clamp01(BloodMoonPlugin.BruteChance.Value);
                         best[name] = new Entry { Prefab = d.m_prefab, Name = name, GroundOffset = d.m_groundOffset,
-                            Weight = hp, Tier = tier, Relaxed = needsEnv };
+                            Weight = weight, Tier = tier, NeedsWeather = needsEnv };
                         continue;
                     }
 
                     // A lower tier wins. At the same tier, an entry with no weather need replaces
                     // one that needs special weather.
-                    if (tier < e.Tier || (e.Relaxed && !needsEnv && tier == e.Tier))
+                    if (tier < e.Tier || (e.NeedsWeather && !needsEnv && tier == e.Tier))
                     {
                         e.Tier = tier;
-                        e.Relaxed = needsEnv;
+                        e.NeedsWeather = needsEnv;
                         e.GroundOffset = d.m_groundOffset;
                     }
                 }
@@ -406,10 +403,10 @@ namespace BloodMoon
             // A creature that needs special weather stays out when its tier has creatures that don't.
             var clear = new HashSet<int>();
             // These are the tiers that have at least one creature with no weather need.
-            foreach (Entry e in best.Values) if (!e.Relaxed) clear.Add(e.Tier);
+            foreach (Entry e in best.Values) if (!e.NeedsWeather) clear.Add(e.Tier);
             foreach (Entry e in best.Values)
             {
-                if (e.Relaxed && clear.Contains(e.Tier)) continue;
+                if (e.NeedsWeather && clear.Contains(e.Tier)) continue;
                 p.Regular.Add(e);
                 if (e.Tier > p.Newest) p.Newest = e.Tier;
             }
@@ -424,7 +421,7 @@ namespace BloodMoon
                 int b = kv.Value;
                 // When the list gives no biome, the earliest tier the creature spawns at is used.
                 // A creature with no matching spawner is skipped.
-                if (b < 0 && !named.TryGetValue(kv.Key, out b)) continue;
+                if (b < 0 && !bigTier.TryGetValue(kv.Key, out b)) continue;
                 // At a real spot, a big monster counts only when its biome is the spot's own
                 // biome.
                 if (!follow) b = b == spotTier ? spotTier : -1;
@@ -438,10 +435,9 @@ namespace BloodMoon
                 }
                 if (!Hostile(prefab, out _)) continue;
                 // The ground offset of its own spawn entry, or 8 m up for a flyer that has none.
-                float off;
                 // The first spawner seen sets the offset. A creature with no spawner stands on the
                 // ground, or hangs 8 m up if it flies.
-                float offset = peak.TryGetValue(kv.Key, out off) ? off : (prefab.GetComponent<Character>().m_flying ? 8f : 0f);
+                float offset = bigOffset.TryGetValue(kv.Key, out float off) ? off : (prefab.GetComponent<Character>().m_flying ? 8f : 0f);
                 p.Big.Add(new Entry { Prefab = prefab, Name = prefab.name, GroundOffset = offset, Weight = 1f, Tier = b, Big = true });
             }
             p.Big.Sort((a, b) => a.Tier != b.Tier ? a.Tier.CompareTo(b.Tier) : string.CompareOrdinal(a.Name, b.Name));
@@ -631,8 +627,8 @@ namespace BloodMoon
             if (!forced && nearby >= Mathf.RoundToInt(BloodMoonPlugin.MaxNearby.Value * Intensity)) return null;
 
             RefreshConfig();
-            bool givensList = BloodMoonPlugin.FollowBosses.Value;
-            if (givensList)
+            bool follow = BloodMoonPlugin.FollowBosses.Value;
+            if (follow)
             {
                 Build(_pools, true, Heightmap.Biome.None, 0f, 0f);
                 if (!forced && _pools.Regular.Count == 0 && _pools.Big.Count == 0) return null;
@@ -643,7 +639,7 @@ namespace BloodMoon
             {
                 // A forced big monster always uses the FollowBosses pools, even when waves follow
                 // the spot.
-                if (!givensList) Build(_pools, true, Heightmap.Biome.None, 0f, 0f);
+                if (!follow) Build(_pools, true, Heightmap.Biome.None, 0f, 0f);
                 if (forceBig.Length > 0)
                 {
                     foreach (Entry e in _pools.Big) if (string.Equals(e.Name, forceBig, StringComparison.OrdinalIgnoreCase)) big = e;
@@ -681,37 +677,37 @@ namespace BloodMoon
             float waterLevel = ZoneSystem.instance.m_waterLevel;
             for (int attempt = 0; attempt < 30; attempt++)
             {
-                float r = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
+                float angle = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
                 // The first ten tries land 22 to 40 m away, and the rest widen to 40 to 90 m.
                 float dist = attempt < 10 ? UnityEngine.Random.Range(22f, 40f) : UnityEngine.Random.Range(40f, 90f);
-                Vector3 c = center + new Vector3(Mathf.Cos(r), 0f, Mathf.Sin(r)) * dist;
-                if (!ZNetScene.instance.IsAreaReady(c)) continue;
-                if (!ZoneSystem.instance.GetSolidHeight(c, out float ground, 1000)) continue;
+                Vector3 spot = center + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * dist;
+                if (!ZNetScene.instance.IsAreaReady(spot)) continue;
+                if (!ZoneSystem.instance.GetSolidHeight(spot, out float ground, 1000)) continue;
                 // Ground under or just above the water is refused. The same 0.3 m margin is used
                 // for each creature in the group.
                 if (ground < waterLevel + 0.3f) continue;
                 // Spots more than 30 m above or below the player are refused, to keep waves off
                 // cliffs and out of pits.
                 if (Mathf.Abs(ground - center.y) > 30f) continue;
-                c.y = ground;
-                if (EffectArea.IsPointInsideArea(c, EffectArea.Type.PlayerBase, 3f) != null) continue;
+                spot.y = ground;
+                if (EffectArea.IsPointInsideArea(spot, EffectArea.Type.PlayerBase, 3f) != null) continue;
 
-                Heightmap.Biome whereSpot = Heightmap.FindBiome(c);
+                Heightmap.Biome spotBiome = Heightmap.FindBiome(spot);
 
                 // Without FollowBosses the pools come from this spot's biome, altitude and
                 // distance from the world centre, so they are rebuilt on every try.
-                if (!givensList) Build(_pools, false, whereSpot, ground - waterLevel, new Vector2(c.x, c.z).magnitude);
+                if (!follow) Build(_pools, false, spotBiome, ground - waterLevel, new Vector2(spot.x, spot.z).magnitude);
 
                 // The big one, when it is due.
                 Entry pick = null;
-                bool bigPick = false, viaBig = false;
-                if (big != null) { pick = big; viaBig = true; bigPick = big.Tier == _pools.Newest && _pools.Big.Contains(big); }
+                bool fromNewest = false, viaBig = false;
+                if (big != null) { pick = big; viaBig = true; fromNewest = big.Tier == _pools.Newest && _pools.Big.Contains(big); }
                 else if (bigNow && _pools.Big.Count > 0)
                 {
-                    pick = Pick(_pools.Big, _pools.Newest, false, out bigPick, 0.5f, false);
+                    pick = Pick(_pools.Big, _pools.Newest, false, out fromNewest, 0.5f, false);
                     viaBig = pick != null;
                 }
-                if (pick == null) pick = Pick(_pools.Regular, _pools.Newest, true, out bigPick, BloodMoonPlugin.NewestShare.Value, true);
+                if (pick == null) pick = Pick(_pools.Regular, _pools.Newest, true, out fromNewest, BloodMoonPlugin.NewestShare.Value, true);
                 if (pick == null) continue;
 
                 int gmin = Mathf.Max(1, BloodMoonPlugin.GroupMin.Value);
@@ -737,7 +733,7 @@ namespace BloodMoon
                 for (int i = 0; i < count + (elite != null ? 1 : 0); i++)
                 {
                     GameObject pref = i < count ? pick.Prefab : elite;
-                    Vector3 p = c + new Vector3(UnityEngine.Random.Range(-3f, 3f), 0f, UnityEngine.Random.Range(-3f, 3f));
+                    Vector3 p = spot + new Vector3(UnityEngine.Random.Range(-3f, 3f), 0f, UnityEngine.Random.Range(-3f, 3f));
                     if (!ZoneSystem.instance.GetSolidHeight(p, out float h, 1000)) continue;
                     if (h < waterLevel + 0.3f) continue;
                     // The pick's offset is used for the brute too.
@@ -748,11 +744,11 @@ namespace BloodMoon
                     // Stars scale with intensity; a big monster only gets them when BigStars is on.
                     if (ch != null && (!viaBig || BloodMoonPlugin.BigStars.Value))
                     {
-                        float red = UnityEngine.Random.value;
+                        float roll = UnityEngine.Random.value;
                         float two = Mathf.Clamp01(BloodMoonPlugin.TwoStarChance.Value * Intensity);
                         float one = Mathf.Clamp01(BloodMoonPlugin.OneStarChance.Value * Intensity);
-                        if (red < two) ch.SetLevel(3);
-                        else if (red < two + one) ch.SetLevel(2);
+                        if (roll < two) ch.SetLevel(3);
+                        else if (roll < two + one) ch.SetLevel(2);
                         // Otherwise the creature stays at level 1.
                     }
 
@@ -787,7 +783,7 @@ namespace BloodMoon
                 }
                 if (spawned > 0)
                 {
-                    string where = givensList ? (bigPick ? " (newest biome, " + BiomeName[pick.Tier] + ")" : " (earlier biome, " + BiomeName[pick.Tier] + ")") : " in " + whereSpot.ToString();
+                    string where = follow ? (fromNewest ? " (newest biome, " + BiomeName[pick.Tier] + ")" : " (earlier biome, " + BiomeName[pick.Tier] + ")") : " in " + spotBiome;
                     if (viaBig)
                     {
                         BloodMoonPlugin.Log.LogInfo("Big monster: " + pick.Name + where + ".");
