@@ -241,7 +241,7 @@ namespace BloodMoon
             if (y < 2 * scale) y = top + 2 * scale;             // never above the screen
             float w = _style.CalcSize(new GUIContent(_text)).x; // widens to the left as the line grows
             Rect box = new Rect(x - w, y, w, h);
-            Rect icx = new Rect(box.x - gap - icon, y + (h - icon) / 2, icon, icon);
+            Rect iconRect = new Rect(box.x - gap - icon, y + (h - icon) / 2, icon, icon);
             Color prev = GUI.color;
             GUI.color = new Color(0f, 0f, 0f, 0.75f);                   // soft shadow instead of a grey plate
             // The shadow is drawn 1.5 units down and to the right, before the text itself.
@@ -249,7 +249,7 @@ namespace BloodMoon
             GUI.color = _red ? new Color(1f, 0.42f, 0.36f, 1f) : new Color(0.95f, 0.9f, 0.82f, 1f);
             GUI.Label(box, _text, _style);
             GUI.color = Color.white;
-            GUI.DrawTexture(icx, _moon);
+            GUI.DrawTexture(iconRect, _moon);
             GUI.color = prev;
         }
     }

@@ -20,7 +20,7 @@ namespace BloodMoon
         /// Blend factor from 0 to 1. Fade moves it and Postfix scales the tint by it, so the red
         /// eases in and out instead of snapping.
         /// </summary>
-        static float _k;
+        static float _blend;
 
         public static void Fade(float dt)
         {
@@ -30,7 +30,7 @@ namespace BloodMoon
             try { want = BloodMoonPlugin.RedSky.Value && Player.m_localPlayer != null && Moon.Active && !Player.m_localPlayer.InInterior(); }
             catch { want = false; }
             // At dt/6 per second a full fade takes six seconds, from 0 to 1 or back.
-            _k = Mathf.MoveTowards(_k, want ? 1f : 0f, dt / 6f);
+            _blend = Mathf.MoveTowards(_blend, want ? 1f : 0f, dt / 6f);
         }
 
         // Runs after vanilla's sky code (harmony postfix on SetEnv), then mixes red into the lighting.
@@ -38,12 +38,12 @@ namespace BloodMoon
         public static void Postfix(EnvMan __instance)
         {
             // Near zero the tint would be invisible, so vanilla's colors are left untouched.
-            if (_k <= 0.001f) return;
+            if (_blend <= 0.001f) return;
             try
             {
                 // The red strength setting is clamped to 0..1, so a value of 2 behaves like 1 and
                 // a negative value like 0.
-                float strength = _k * Mathf.Clamp01(BloodMoonPlugin.RedStrength.Value);
+                float strength = _blend * Mathf.Clamp01(BloodMoonPlugin.RedStrength.Value);
                 RenderSettings.ambientLight = Tint(RenderSettings.ambientLight, strength);
                 RenderSettings.fogColor = Tint(RenderSettings.fogColor, strength);
                 if (__instance.m_dirLight != null)
@@ -117,7 +117,7 @@ namespace BloodMoon
                 // nor later turned off by 'stop'.
                 if (EnvMan.instance != null && !EnvMan.instance.m_debugTimeOfDay)
                 {
-                    Moon.Clock(out int d, out float cycle);
+                    Moon.Clock(out _, out float cycle);
                     // 0 is midnight, 0.5 is midday; only switch when it is not already night.
                     if (cycle > 0.15f && cycle < 0.85f)
                     {
@@ -134,8 +134,8 @@ namespace BloodMoon
             }
             if (sub == "big")
             {
-                string flag = args.Args.Length > 2 ? args.Args[2] : "";
-                args.Context.AddString(Spawner.Wave(flag) ?? "Nothing spawned.");
+                string name = args.Args.Length > 2 ? args.Args[2] : "";
+                args.Context.AddString(Spawner.Wave(name) ?? "Nothing spawned.");
                 return;
             }
             if (sub == "stop")
